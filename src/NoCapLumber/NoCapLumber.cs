@@ -124,7 +124,7 @@ namespace NoCapLumber
             // patches applied.
             if (HasHarmonyPatchAttribute(patchType))
             {
-                _harmony.PatchAll(patchType);
+                _harmony.CreateClassProcessor(patchType).Patch();
             }
 
             foreach (Type nested in patchType.GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic))
