@@ -45,28 +45,25 @@ public class NetworkTests : World
     [Fact]
     public void ServerChangesAndItsLockReachConnectedClients()
     {
-        string text = File.ReadAllText(ConfigFile);
         ZNet net = new GameObject("ZNet").AddComponent<ZNet>();
         try
         {
             int port = FreePort();
             net.StartServer(port);
-            using Host client = new Host(ConfigFolder(), "--connect", port.ToString());
+            using Host client = new Host(ConfigFolder("[1 - General]", "Battle Axe Tree Chop Damage Multiplier = 0.6"), "--connect", port.ToString());
             client.Expect("the server's values are applied");
             client.Send("equip battleaxe", "equipped");
-            File.WriteAllText(ConfigFile, text.Replace("Battle Axe Tree Chop Damage Multiplier = 0.7", "Battle Axe Tree Chop Damage Multiplier = 0.3"));
+            WriteConfig("Battle Axe Tree Chop Damage Multiplier", "0.3");
             Plugin.Config.Reload();
             client.Expect("the server's values are applied");
             Assert.Contains("chop 18", client.Send("hit tree", "tree:"));
-            File.WriteAllText(ConfigFile, text.Replace("Lock Configuration = On", "Lock Configuration = Off"));
+            WriteConfig("Lock Configuration", "Off");
             Plugin.Config.Reload();
             client.Expect("the local values are restored");
-            Assert.Contains("chop 42", client.Send("hit tree", "tree:"));
+            Assert.Contains("chop 36", client.Send("hit tree", "tree:"));
         }
         finally
         {
-            File.WriteAllText(ConfigFile, text);
-            Plugin.Config.Reload();
             UnityEngine.Object.Destroy(net.gameObject);
         }
     }
@@ -123,7 +120,6 @@ public class NetworkTests : World
         finally
         {
             UnityEngine.Object.Destroy(client.gameObject);
-            _battleAxeTreeChopDamageMultiplier.Value = 0.7f;
         }
     }
 

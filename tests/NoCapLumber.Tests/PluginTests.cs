@@ -12,46 +12,28 @@ public class PluginTests : World
     [Fact]
     public void LoadWritesTheElevenEntriesAndKeepsValuesInRange()
     {
-        string text = File.ReadAllText(ConfigFile);
-        string[] descriptions = text.Split('\n').Where(line => line.StartsWith("## ")).ToArray();
+        string[] descriptions = WrittenAtLoad.Split('\n').Where(line => line.StartsWith("## ")).ToArray();
         Assert.Equal(11, descriptions.Length);
         Assert.Equal(7, descriptions.Count(line => line.EndsWith(" [Synced with Server]")));
         Assert.Equal(4, descriptions.Count(line => line.EndsWith(" [Not Synced with Server]")));
-        try
-        {
-            File.WriteAllText(ConfigFile, text.Replace("Battle Axe Tree Chop Damage Multiplier = 0.7", "Battle Axe Tree Chop Damage Multiplier = 5"));
-            Plugin.Config.Reload();
-            Assert.Equal(2f, _battleAxeTreeChopDamageMultiplier.Value);
-        }
-        finally
-        {
-            File.WriteAllText(ConfigFile, text);
-            _battleAxeTreeChopDamageMultiplier.Value = 0.7f;
-        }
+        WriteConfig("Battle Axe Tree Chop Damage Multiplier", "5");
+        Plugin.Config.Reload();
+        Assert.Equal(2f, _battleAxeTreeChopDamageMultiplier.Value);
     }
 
     [Fact]
     public void EditedFileIsReloadedThroughTheWatcher()
     {
-        string text = File.ReadAllText(ConfigFile);
-        try
+        // Written again until the watcher takes it: the plug-in ignores events just after its own
+        // save at load.
+        for (Stopwatch clock = Stopwatch.StartNew(); _battleAxeTreeChopDamageMultiplier.Value != 0.5f && clock.Elapsed.TotalSeconds < 8;)
         {
-            // Written again until the watcher takes it: the plug-in ignores events just after its
-            // own save at load.
-            for (Stopwatch clock = Stopwatch.StartNew(); _battleAxeTreeChopDamageMultiplier.Value != 0.5f && clock.Elapsed.TotalSeconds < 8; Thread.Sleep(200))
-            {
-                File.WriteAllText(ConfigFile, text.Replace("Battle Axe Tree Chop Damage Multiplier = 0.7", "Battle Axe Tree Chop Damage Multiplier = 0.5"));
-                Thread.Sleep(200);
-                Engine.RunFrame();
-            }
+            WriteConfig("Battle Axe Tree Chop Damage Multiplier", "0.5");
+            Thread.Sleep(300);
+            Engine.RunFrame();
+        }
 
-            Assert.Equal(0.5f, _battleAxeTreeChopDamageMultiplier.Value);
-        }
-        finally
-        {
-            File.WriteAllText(ConfigFile, text);
-            _battleAxeTreeChopDamageMultiplier.Value = 0.7f;
-        }
+        Assert.Equal(0.5f, _battleAxeTreeChopDamageMultiplier.Value);
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Bootstrap;
 using NoCapLumber;
@@ -15,30 +16,41 @@ using Xunit.Sdk;
 namespace NoCapLumber.Tests;
 
 // The plug-in as the Chainloader loads it into an empty config folder, with the game's objects the
-// tests swing with. Values that tests change are set back when the next test starts.
-public abstract class World
+// tests swing with. After each test the file as the plug-in wrote it is put back and reloaded.
+public abstract class World : IDisposable
 {
-    protected static readonly string ConfigDir = Directory.CreateTempSubdirectory("nocaplumber").FullName;
-    protected static readonly string ConfigFile = Path.Combine(ConfigDir, "zenritor.NoCapLumber.cfg");
+    protected static readonly string ConfigFile = Path.Combine(Directory.CreateTempSubdirectory("nocaplumber").FullName, "zenritor.NoCapLumber.cfg");
     protected static readonly NoCapLumberPlugin Plugin;
+    protected static readonly string WrittenAtLoad;
     protected readonly Player player = new GameObject("Player").AddComponent<Player>();
     private Attack? lastAttack;
 
     protected World()
     {
         Player.m_localPlayer = player;
-        NoCapLumberPlugin._enableAxeComboOnTrees.Value = NoCapLumberPlugin._blockAxeSlashOnStumpTargets.Value = NoCapLumberPlugin._enableNextSwingLungeSuppressionAfterTreeChop.Value = NoCapLumberPlugin.Toggle.On;
-        NoCapLumberPlugin._treeHealthUiMode.Value = NoCapLumberPlugin.TreeHealthUiMode.Color;
         Time.time += 10f;
         Engine.RunFrame();
     }
 
     static World()
     {
-        Paths.ConfigPath = ConfigDir;
+        Paths.ConfigPath = Path.GetDirectoryName(ConfigFile)!;
         Plugin = (NoCapLumberPlugin)Chainloader.LoadPlugin(typeof(NoCapLumberPlugin));
+        WrittenAtLoad = File.ReadAllText(ConfigFile);
         // Values set by the tests are not written back to the file.
         Plugin.Config.SaveOnConfigSet = false;
+    }
+
+    public void Dispose()
+    {
+        File.WriteAllText(ConfigFile, WrittenAtLoad);
+        Plugin.Config.Reload();
+    }
+
+    // Writes the file as at load, with one entry set to another value.
+    protected static void WriteConfig(string key, string value)
+    {
+        File.WriteAllText(ConfigFile, Regex.Replace(WrittenAtLoad, $"^{key} = .*$", $"{key} = {value}", RegexOptions.Multiline));
     }
 
     protected static ItemDrop.ItemData Weapon(ItemDrop.ItemData.AnimationState animation, float chop, float slash, Skills.SkillType skill = Skills.SkillType.Axes)
