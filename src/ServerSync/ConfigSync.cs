@@ -121,8 +121,6 @@ internal class ConfigSync
 		return package;
 	}
 
-	private void SendValues(ZRpc rpc) => rpc.Invoke(Name + " ConfigSync", ValuesPackage());
-
 	private void OnLocalChange(object item)
 	{
 		if (applyingValues || ZNet.instance == null)
@@ -134,7 +132,11 @@ internal class ConfigSync
 		{
 			if (item is not OwnConfigEntryBase { SynchronizedConfig: false })
 			{
-				ZNet.instance.GetPeers().Where(peer => peersWithVersion.Contains(peer.m_rpc)).ToList().ForEach(peer => SendValues(peer.m_rpc));
+				ZPackage package = ValuesPackage();
+				foreach (ZNetPeer peer in ZNet.instance.GetPeers().Where(peer => peersWithVersion.Contains(peer.m_rpc)))
+				{
+					peer.m_rpc.Invoke(Name + " ConfigSync", package);
+				}
 			}
 		}
 		else if (LocalBaseValue(item) != null && serverValues.TryGetValue(item, out object? serverValue))
@@ -160,7 +162,7 @@ internal class ConfigSync
 		peersWithVersion.Add(rpc);
 		if (ZNet.instance.IsServer())
 		{
-			SendValues(rpc);
+			rpc.Invoke(Name + " ConfigSync", ValuesPackage());
 		}
 	}
 
