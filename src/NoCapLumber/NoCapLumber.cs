@@ -879,7 +879,7 @@ namespace NoCapLumber
                 // Zeroing the speed factor removes this swing's forward lunge; the attack is then
                 // also marked so the root-motion prefix keeps zeroing horizontal velocity for as
                 // long as it stays the humanoid's current attack.
-                __instance.m_speedFactor *= 0f;
+                __instance.m_speedFactor = 0f;
                 NextSwingLungeState.MarkAttackSuppressed(__instance);
             }
             finally
@@ -924,8 +924,8 @@ namespace NoCapLumber
 
             // Only horizontal root motion is removed; vertical motion is left so gravity and
             // terrain movement still work.
-            vel.x *= 0f;
-            vel.z *= 0f;
+            vel.x = 0f;
+            vel.z = 0f;
         }
     }
 }
