@@ -53,7 +53,7 @@ namespace NoCapLumber
 
             IDestructible destructible = target.GetComponent<IDestructible>();
             // This is a flag test, so a type that combines Tree with other flags still counts.
-            if (destructible != null && ((int)destructible.GetDestructibleType() & (int)DestructibleType.Tree) != 0)
+            if (destructible != null && (destructible.GetDestructibleType() & DestructibleType.Tree) != DestructibleType.None)
             {
                 return true;
             }
