@@ -622,6 +622,7 @@ namespace NoCapLumber
 
         private const float PendingDurationSeconds = 1.25f;
         private const float ComboReturnWindowSeconds = 1.5f;
+        private const float MinPendingTargetReach = 1.5f;
 
         public static void MarkPending(Character attacker, GameObject target, Vector3 hitPoint)
         {
@@ -671,10 +672,9 @@ namespace NoCapLumber
             Vector3 toTarget = state.PendingTargetPoint - attackerCenter;
             toTarget.y = 0f;
 
-            // The allowed reach is never less than 1.5 units, because it reuses the combo return
-            // window constant as a floor; with an attack range of 2 the limit is 3 units, so a
-            // stored point 3.2 units away on the ground plane fails.
-            float maxDistance = Mathf.Max(ComboReturnWindowSeconds, attackRange + 1f);
+            // The allowed reach is never less than 1.5 units; with an attack range of 2 the limit is
+            // 3 units, so a stored point 3.2 units away on the ground plane fails.
+            float maxDistance = Mathf.Max(MinPendingTargetReach, attackRange + 1f);
             if (toTarget.sqrMagnitude > maxDistance * maxDistance)
             {
                 return false;
