@@ -1,6 +1,3 @@
-using BepInEx.Bootstrap;
-using System;
-using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 

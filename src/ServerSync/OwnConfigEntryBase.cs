@@ -1,7 +1,5 @@
 using BepInEx.Configuration;
-using HarmonyLib;
 using JetBrains.Annotations;
-using UnityEngine;
 
 namespace ServerSync;
 
